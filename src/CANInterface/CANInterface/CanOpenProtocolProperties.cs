@@ -1,0 +1,85 @@
+using System;
+using Obtanix.DataAccess;
+
+namespace Obtanix.Can
+{
+    [Serializable]
+    public class CanOpenProtocolProperties : IProtocolProperties
+    {
+        internal const string Name = "CANopen";
+
+        [NonSerialized]
+        private Action _propertyChanged;
+
+        private TimeSpan _timeout;
+
+        public event Action PropertyChanged
+        {
+            add
+            {
+                var initialValue = _propertyChanged;
+                var expectedStateOfPropertyChanged = initialValue;
+                do
+                {
+                    expectedStateOfPropertyChanged = initialValue;
+                    var desiredStateOfPropertyChanged = expectedStateOfPropertyChanged + value;
+                    initialValue = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, desiredStateOfPropertyChanged, expectedStateOfPropertyChanged);
+                } while (initialValue != expectedStateOfPropertyChanged);
+            }
+            remove
+            {
+                var initialValue = _propertyChanged;
+                var expectedStateOfPropertyChanged = initialValue;
+                do
+                {
+                    expectedStateOfPropertyChanged = initialValue;
+                    var desiredStateOfPropertyChanged = expectedStateOfPropertyChanged - value;
+                    initialValue = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, desiredStateOfPropertyChanged, expectedStateOfPropertyChanged);
+                } while (initialValue != expectedStateOfPropertyChanged);
+            }
+        }
+
+        internal static TimeSpan DefaultTimeOutTime = new TimeSpan(0, 0, 0, 1, 500);//1.5 seconds
+
+        public CanOpenProtocolProperties(TimeSpan timeout)
+        {
+            _timeout = timeout;
+        }
+
+        public TimeSpan Timeout
+        {
+            get { return _timeout; }
+            set
+            {
+                _timeout = value;
+                SignalPropertyChanged();
+            }
+        }
+
+        public bool AreValid
+        {
+            get
+            {
+                return ((_timeout >= TimeSpan.FromSeconds(0.5)) && (_timeout <= TimeSpan.FromSeconds(3.0)));
+            }
+        }
+
+        public bool SupportsMultipleConnections
+        {
+            get { return false; }
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+
+        private void SignalPropertyChanged()
+        {
+            if (_propertyChanged != null)
+            {
+                _propertyChanged();
+            }
+        }
+    }
+}

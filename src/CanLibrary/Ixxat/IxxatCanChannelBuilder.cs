@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using Ixxat.Vci3;
+using Ixxat.Vci3.Bal;
+using TraceIxxat = Obtanix.Can.Trace;
+
+namespace Obtanix.Can.Ixxat
+{
+    public class IxxatCanChannelBuilder : ICanChannelBuilder
+    {
+        public static ICanChannelBuilder[] CreateChannelBuilders(ISynchronizeInvoke synchronizingObject)
+        {
+            var output = new List<ICanChannelBuilder>();
+
+            try
+            {
+                using (IVciDeviceManager deviceManager = VciServer.GetDeviceManager() as IVciDeviceManager)
+                {
+                    using (IVciDeviceList deviceList = deviceManager.GetDeviceList() as IVciDeviceList)
+                    {
+                        foreach (IVciDevice device in deviceList)
+                        {
+                            try
+                            {
+                                using (IDisposable devDispose = device as IDisposable)
+                                {
+                                    using (IDisposable busAccDispose = device.OpenBusAccessLayer() as IDisposable)
+                                    {
+                                        foreach (IBalResource resource in ((IBalObject)busAccDispose).Resources)
+                                        {
+                                            using (resource as IDisposable)
+                                            {
+                                                if (resource.BusType != VciBusType.Can)
+                                                    continue;
+                                                output.Add(new IxxatCanChannelBuilder(device, resource, synchronizingObject));
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                TraceIxxat.WriteLine(e);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                TraceIxxat.WriteLine(e);
+            }
+            return output.ToArray();
+        }
+
+        private readonly object _adapterid;
+        private readonly string _canChannelIdentifier;
+        private readonly ISynchronizeInvoke _synchronizingObject;
+
+        private IxxatCanChannelBuilder(IVciDevice adapter, IBalResource bus, ISynchronizeInvoke synchronizingObject)
+        {
+            _adapterid = adapter.UniqueHardwareId;
+            
+            string temp = adapter.UniqueHardwareId.ToString();
+            string castedAdapterId =  temp.Trim(new[] {'\0'});
+            
+            _canChannelIdentifier = adapter.Description +  " " + castedAdapterId + " " + bus.BusName;
+
+            _synchronizingObject = synchronizingObject;
+        }
+
+        public ICanChannel CreateChannel(ICanApplicationProtocolFactory applicationProtocolFactory, BaudRateMode baudRate)
+        {
+            return new IxxatCANChannel(applicationProtocolFactory, _adapterid, baudRate, _synchronizingObject);
+        }
+
+        public string CanChannelIdentifier
+        {
+            get { return _canChannelIdentifier; }
+        }
+    }
+}
