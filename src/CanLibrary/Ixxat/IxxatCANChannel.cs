@@ -10,6 +10,8 @@ using TraceIxxat = Obtanix.Can.Trace;
 
 namespace Obtanix.Can.Ixxat
 {
+    using ICanChannel = global::Ixxat.Vci3.Bal.Can.ICanChannel;
+
     internal class IxxatCANChannel : CanChannel
     {
         private const int ReceiveQueueSize = 20;
@@ -34,7 +36,7 @@ namespace Obtanix.Can.Ixxat
             _messageChannel.Initialize(ReceiveQueueSize, SendQueueSize, false);
             _reader = new Reader(_messageChannel);
 
-            if(baudRate == BaudRateMode.AutoDetect)
+            if(baudRate == BaudRateMode.AutoDetection)
             {
                 ThreadPool.QueueUserWorkItem(DetectBaudRate, applicationProtocolFactory);
             }

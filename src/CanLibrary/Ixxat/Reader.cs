@@ -6,6 +6,8 @@ using TraceIxxat = Obtanix.Can.Trace;
 
 namespace Obtanix.Can.Ixxat
 {
+    using ICanChannel = global::Ixxat.Vci3.Bal.Can.ICanChannel;
+
     class Reader : IDisposable
     {
         private const Int32 MessageLoopBufferSize = 20;

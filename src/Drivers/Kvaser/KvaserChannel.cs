@@ -100,7 +100,7 @@ namespace Obtanix.Can.Kvaser
                 throw new Exception("Kvaser Canlib.canGetBusParams failed");
             }
 
-            bitRate = (baudRate == BaudRateMode.AutoDetect) ? DetectedBaudRate() : KvaserBaudRateFrom(baudRate);
+            bitRate = (baudRate == BaudRateMode.AutoDetection) ? DetectedBaudRate() : KvaserBaudRateFrom(baudRate);
 
             if (Canlib.canSetBusParams(_handle, (int)bitRate, syncPropegationSegLen, phaseSeg1Len, phaseSeg2Len, bitRatePreScaler, 0) != Canlib.canStatus.canOK)
             {

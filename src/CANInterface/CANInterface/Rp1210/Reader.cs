@@ -98,7 +98,7 @@ namespace Obtanix.Can.RP1210
         {
             try
             {
-                int status = _canChannel.Rp1210SendCommand((short)RP1210Commands.RP1210_Flush_Tx_Rx_Buffers, _clientID, null, 0);
+                int status = _canChannel.Rp1210SendCommand((short)Rp1210Command.RP1210_Flush_Tx_Rx_Buffers, _clientID, null, 0);
                 if(status != 0)
                 {
                     Trace.WriteLine(String.Format("Flush Tx Rx Buffers Command status: {0}",((RP1210Error)status).ToString()));

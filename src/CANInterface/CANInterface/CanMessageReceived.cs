@@ -1,0 +1,4 @@
+namespace Obtanix.Can
+{
+    public delegate void CanMessageReceived(ICanChannel channel, ReceivedFrameInfo frameInfo);
+}

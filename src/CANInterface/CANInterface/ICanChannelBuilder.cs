@@ -1,0 +1,8 @@
+namespace Obtanix.Can
+{
+    public interface ICanChannelBuilder
+    {
+        ICanChannel CreateChannel(ICanApplicationProtocolFactory applicationProtocolFactory, BaudRateMode baudRate);
+        string CanChannelIdentifier { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using Obtanix.Settings;
+
+namespace Obtanix.DataAccess
+{
+    public interface IParameterDocument
+    {
+        IDeviceSettings DeviceSettings { get; }
+        IChangeStatus ChangeStatus { get; }
+    }
+}

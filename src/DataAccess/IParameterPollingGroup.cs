@@ -1,0 +1,6 @@
+namespace Obtanix.DataAccess
+{
+    public interface IParameterPollingGroup
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Obtanix.DataAccess.Security
+{
+    public interface ISecurity
+    {
+    }
+}

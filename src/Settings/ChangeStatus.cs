@@ -1,0 +1,6 @@
+namespace Obtanix.Settings
+{
+    public class ChangeStatus : IChangeStatus
+    {
+    }
+}

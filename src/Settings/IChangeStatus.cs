@@ -1,0 +1,6 @@
+namespace Obtanix.Settings
+{
+    public interface IChangeStatus
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obtanix.Settings
+{
+    public interface IDeviceSettings
+    {
+        void Save();
+    }
+}

@@ -1,0 +1,11 @@
+namespace Obtanix.Settings
+{
+    public class NullChangeStatus : IChangeStatus
+    {
+        public static readonly NullChangeStatus SINGLETON = new NullChangeStatus();
+
+        private NullChangeStatus()
+        {
+        }
+    }
+}

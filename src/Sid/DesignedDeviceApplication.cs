@@ -1,0 +1,6 @@
+namespace Obtanix.Sid
+{
+    public class DesignedDeviceApplication
+    {
+    }
+}

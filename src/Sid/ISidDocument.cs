@@ -1,0 +1,7 @@
+namespace Obtanix.Sid
+{
+    public interface ISidDocument
+    {
+        NonVolatileProtocolType NonVolatileProtocol { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Obtanix.Sid
+{
+    public enum NonVolatileProtocolType
+    {
+        NvpDisabled,
+        NvpEnabled
+    }
+}

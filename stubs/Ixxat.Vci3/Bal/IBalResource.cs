@@ -1,0 +1,10 @@
+// Stand-in for Ixxat VCI 3 .NET: two virtual devices, each with one CAN bus resource, on one virtual bus.
+namespace Ixxat.Vci3.Bal
+{
+    public interface IBalResource
+    {
+        VciBusType BusType { get; }
+        string BusName { get; }
+        byte BusPort { get; }
+    }
+}

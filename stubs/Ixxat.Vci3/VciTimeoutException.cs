@@ -1,0 +1,13 @@
+// Stand-in for Ixxat VCI 3 .NET: two virtual devices, each with one CAN bus resource, on one virtual bus.
+using System;
+
+namespace Ixxat.Vci3
+{
+    public class VciTimeoutException : Exception
+    {
+        public VciTimeoutException(string message)
+            : base(message)
+        {
+        }
+    }
+}
