@@ -1,0 +1,191 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading;
+using Obtanix.DataAccess;
+using Obtanix.DataAccess.Security;
+using Obtanix.Sid;
+using Xunit;
+
+namespace Obtanix.Can.Tests
+{
+    // The host's parts, as the device-configuration program hands them in.
+    internal class SynchronizingThread : ISynchronizeInvoke, IDisposable
+    {
+        private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
+        private readonly Thread _thread;
+
+        public SynchronizingThread()
+        {
+            _thread = new Thread(delegate ()
+            {
+                foreach (Action action in _work.GetConsumingEnumerable())
+                {
+                    try { action(); }
+                    catch (Exception e) { Console.WriteLine(e); }
+                }
+            });
+            _thread.IsBackground = true;
+            _thread.Start();
+        }
+
+        public bool InvokeRequired { get { return Thread.CurrentThread != _thread; } }
+
+        public IAsyncResult BeginInvoke(Delegate method, object[] args)
+        {
+            _work.Add(delegate () { method.DynamicInvoke(args); });
+            return null;
+        }
+
+        public object Invoke(Delegate method, object[] args)
+        {
+            object result = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            _work.Add(delegate () { try { result = method.DynamicInvoke(args); } finally { done.Set(); } });
+            done.WaitOne();
+            return result;
+        }
+
+        public object EndInvoke(IAsyncResult result)
+        {
+            throw new NotSupportedException();
+        }
+
+        // waits until what was handed in before has run
+        public void Drain()
+        {
+            Invoke(new Action(delegate () { }), null);
+        }
+
+        public void Dispose()
+        {
+            _work.CompleteAdding();
+        }
+    }
+
+    internal class MemoryStore : INetworkPropertiesStore
+    {
+        public readonly Dictionary<string, INetworkProperties> Saved = new Dictionary<string, INetworkProperties>();
+
+        public INetworkProperties GetNetworkProperties(string networkName, INetworkProperties defaultProperties)
+        {
+            INetworkProperties properties;
+            return Saved.TryGetValue(networkName, out properties) ? properties : defaultProperties;
+        }
+
+        public void SaveNetworkProperties(string networkName, INetworkProperties properties)
+        {
+            Saved[networkName] = properties;
+        }
+    }
+
+    internal class Session : ISession, ISidDocument
+    {
+        public NonVolatileProtocolType NonVolatileProtocol { get; set; }
+        public ISidDocument SidDocument { get { return this; } }
+        public ISecurity Security { get; set; }
+        public event Action<ISession> Disposed;
+        public int DisposeCount;
+
+        public void Dispose()
+        {
+            DisposeCount++;
+            if (Disposed != null) { Disposed(this); }
+        }
+    }
+
+    // A protocol factory that records what it is handed.
+    internal class RecordingFactory : ICanApplicationProtocolFactory, IParameterBuilder, ISecurity
+    {
+        public Func<IProtocolProperties, bool> Compatible = delegate (IProtocolProperties p) { return true; };
+        public Action<ICanChannel> Filter = delegate (ICanChannel c) { c.ReceiveFilterAllow(0, 0, false); };
+        public readonly BlockingCollection<ICanChannel> Configured = new BlockingCollection<ICanChannel>();
+        public readonly List<ICanChannel> Built = new List<ICanChannel>();
+        public Session SessionToAdd;
+        public bool FailBuild;
+        public int Aborts;
+        public ICollection SavedValues;
+
+        public bool IsCompatible(IProtocolProperties protocolProperties) { return Compatible(protocolProperties); }
+
+        public void ConfigureMessageFilter(ICanChannel channel)
+        {
+            Filter(channel);
+            Configured.Add(channel);
+        }
+
+        public void BuildSessions(ICanChannel channel, IProtocolProperties protocolProperties, bool interfaceDescriptionRequired,
+                                  Action<Exception> buildFailed, Action<ISession> addSession, Func<ISession, bool> containsSession)
+        {
+            if (FailBuild) { throw new InvalidOperationException("no device answers"); }
+            Built.Add(channel);
+            if (SessionToAdd != null) { addSession(SessionToAdd); }
+        }
+
+        public void AbortBuildingSessions() { Aborts++; }
+        public ISecurity CreateSecurity(ISession session) { return this; }
+        public IParameterBuilder ParameterBuilder { get { return this; } }
+
+        public Action CreateSaveValuesOperation(ISession session, ICollection values)
+        {
+            return delegate () { SavedValues = values; };
+        }
+
+        public void BuildParameters(DesignedDeviceApplication application, IDictionary parameters, IDictionary arrayParameters,
+                                    IDictionary lookupTableParameters, IDictionary logicManagerParameters, IDictionary structureParameters)
+        {
+            parameters.Add("speed", 1);
+            arrayParameters.Add("table", 2);
+            lookupTableParameters.Add("lookup", 3);
+            logicManagerParameters.Add("logic", 4);
+            structureParameters.Add("structure", 5);
+        }
+
+        public ICanChannel NextChannel()
+        {
+            ICanChannel channel;
+            Assert.True(Configured.TryTake(out channel, 5000), "no channel was configured");
+            return channel;
+        }
+    }
+
+    internal class FrameCatcher
+    {
+        private readonly BlockingCollection<ReceivedFrameInfo> _frames = new BlockingCollection<ReceivedFrameInfo>();
+
+        public FrameCatcher(ICanChannel channel)
+        {
+            channel.MessageReceived += delegate (ICanChannel sender, ReceivedFrameInfo frame) { _frames.Add(frame); };
+        }
+
+        public ReceivedFrameInfo Next(int milliseconds = 3000)
+        {
+            ReceivedFrameInfo frame;
+            return _frames.TryTake(out frame, milliseconds) ? frame : null;
+        }
+
+        public void Expect(CanIdentifier id, byte[] data)
+        {
+            ReceivedFrameInfo frame = Next();
+            Assert.NotNull(frame);
+            Assert.Equal(id, frame.Identifier);
+            Assert.Equal(data, frame.Data.Take(data.Length).ToArray());
+        }
+    }
+
+    internal static class Networks
+    {
+        public static INetwork Named(INetwork[] networks, string name)
+        {
+            return networks.Single(delegate (INetwork n) { return n.ToString() == name; });
+        }
+
+        public static bool IsDisposed(ICanChannel channel)
+        {
+            return (bool)channel.GetType().GetProperty("IsDisposed").GetValue(channel, null);
+        }
+    }
+}
