@@ -176,6 +176,37 @@ namespace Obtanix.Can.Tests
         }
     }
 
+    // Networks made through CanNetwork.CreateNetworks with the host's parts, and disposed after each test.
+    public abstract class HostedTests : IDisposable
+    {
+        internal readonly SynchronizingThread _host = new SynchronizingThread();
+        internal readonly MemoryStore _store = new MemoryStore();
+        internal readonly RecordingFactory _factory = new RecordingFactory();
+        private readonly List<INetwork[]> _created = new List<INetwork[]>();
+
+        internal INetwork[] Create(params ICanApplicationProtocolFactory[] factories)
+        {
+            INetwork[] networks = CanNetwork.CreateNetworks(_store, _host, factories.Length == 0 ? new ICanApplicationProtocolFactory[] { _factory } : factories);
+            _created.Add(networks);
+            return networks;
+        }
+
+        internal ICanChannel Connect(INetwork network, BaudRateMode baudRate)
+        {
+            ((CanNetwork.NetworkProperties)network.Properties).BaudRate = baudRate;
+            network.Connect(false, delegate (string failure) { Assert.True(false, failure); });
+            ICanChannel channel = _factory.NextChannel();
+            _host.Drain();
+            return channel;
+        }
+
+        public virtual void Dispose()
+        {
+            _created.SelectMany(delegate (INetwork[] n) { return n; }).ToList().ForEach(delegate (INetwork n) { n.Dispose(); });
+            _host.Dispose();
+        }
+    }
+
     internal static class Networks
     {
         public static INetwork Named(INetwork[] networks, string name)

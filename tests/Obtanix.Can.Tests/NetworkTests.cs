@@ -10,34 +10,10 @@ using Xunit;
 namespace Obtanix.Can.Tests
 {
     // Networks found and used through CanNetwork.CreateNetworks on the Kvaser and Ixxat stand-ins.
-    public class NetworkTests : IDisposable
+    public class NetworkTests : HostedTests
     {
         private const string IxxatA = "Ixxat virtual CAN interface HW000001 CAN-1";
         private const string IxxatB = "Ixxat virtual CAN interface HW000002 CAN-1";
-        private readonly SynchronizingThread _host = new SynchronizingThread();
-        private readonly MemoryStore _store = new MemoryStore();
-        private readonly RecordingFactory _factory = new RecordingFactory();
-        private readonly List<INetwork[]> _created = new List<INetwork[]>();
-
-        private INetwork[] Create(params ICanApplicationProtocolFactory[] factories)
-        {
-            INetwork[] networks = CanNetwork.CreateNetworks(_store, _host, factories.Length == 0 ? new ICanApplicationProtocolFactory[] { _factory } : factories);
-            _created.Add(networks);
-            return networks;
-        }
-
-        private ICanChannel Connect(INetwork network, BaudRateMode baudRate)
-        {
-            ((CanNetwork.NetworkProperties)network.Properties).BaudRate = baudRate;
-            network.Connect(false, delegate (string failure) { Assert.True(false, failure); });
-            return _factory.NextChannel();
-        }
-
-        public void Dispose()
-        {
-            _created.SelectMany(delegate (INetwork[] n) { return n; }).ToList().ForEach(delegate (INetwork n) { n.Dispose(); });
-            _host.Dispose();
-        }
 
         [Fact]
         public void DiscoveryOffersEachChannelWithDefaultOrStoredProperties()
