@@ -4,7 +4,7 @@ using Obtanix.DataAccess;
 namespace CanExample
 {
     // The host's network properties store, kept in memory for this run.
-    internal class MemoryStore : INetworkPropertiesStore
+    public class MemoryStore : INetworkPropertiesStore
     {
         private readonly Dictionary<string, INetworkProperties> _saved = new Dictionary<string, INetworkProperties>();
 

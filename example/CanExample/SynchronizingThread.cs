@@ -6,7 +6,7 @@ using System.Threading;
 namespace CanExample
 {
     // The host's synchronizing object: runs what it is handed, in turn, on a thread of its own.
-    internal class SynchronizingThread : ISynchronizeInvoke
+    public class SynchronizingThread : ISynchronizeInvoke
     {
         private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
         private readonly Thread _thread;

@@ -2,9 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Threading;
+using CanExample;
 using Obtanix.DataAccess;
 using Obtanix.DataAccess.Security;
 using Obtanix.Sid;
@@ -12,76 +12,6 @@ using Xunit;
 
 namespace Obtanix.Can.Tests
 {
-    // The host's parts, as the device-configuration program hands them in.
-    internal class SynchronizingThread : ISynchronizeInvoke, IDisposable
-    {
-        private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
-        private readonly Thread _thread;
-
-        public SynchronizingThread()
-        {
-            _thread = new Thread(delegate ()
-            {
-                foreach (Action action in _work.GetConsumingEnumerable())
-                {
-                    try { action(); }
-                    catch (Exception e) { Console.WriteLine(e); }
-                }
-            });
-            _thread.IsBackground = true;
-            _thread.Start();
-        }
-
-        public bool InvokeRequired { get { return Thread.CurrentThread != _thread; } }
-
-        public IAsyncResult BeginInvoke(Delegate method, object[] args)
-        {
-            _work.Add(delegate () { method.DynamicInvoke(args); });
-            return null;
-        }
-
-        public object Invoke(Delegate method, object[] args)
-        {
-            object result = null;
-            ManualResetEvent done = new ManualResetEvent(false);
-            _work.Add(delegate () { try { result = method.DynamicInvoke(args); } finally { done.Set(); } });
-            done.WaitOne();
-            return result;
-        }
-
-        public object EndInvoke(IAsyncResult result)
-        {
-            throw new NotSupportedException();
-        }
-
-        // waits until what was handed in before has run
-        public void Drain()
-        {
-            Invoke(new Action(delegate () { }), null);
-        }
-
-        public void Dispose()
-        {
-            _work.CompleteAdding();
-        }
-    }
-
-    internal class MemoryStore : INetworkPropertiesStore
-    {
-        public readonly Dictionary<string, INetworkProperties> Saved = new Dictionary<string, INetworkProperties>();
-
-        public INetworkProperties GetNetworkProperties(string networkName, INetworkProperties defaultProperties)
-        {
-            INetworkProperties properties;
-            return Saved.TryGetValue(networkName, out properties) ? properties : defaultProperties;
-        }
-
-        public void SaveNetworkProperties(string networkName, INetworkProperties properties)
-        {
-            Saved[networkName] = properties;
-        }
-    }
-
     internal class Session : ISession, ISidDocument
     {
         public NonVolatileProtocolType NonVolatileProtocol { get; set; }
@@ -176,7 +106,8 @@ namespace Obtanix.Can.Tests
         }
     }
 
-    // Networks made through CanNetwork.CreateNetworks with the host's parts, and disposed after each test.
+    // Networks made through CanNetwork.CreateNetworks with the host's parts (the example's synchronizing thread
+    // and properties store), and disposed after each test.
     public abstract class HostedTests : IDisposable
     {
         internal readonly SynchronizingThread _host = new SynchronizingThread();
@@ -196,14 +127,19 @@ namespace Obtanix.Can.Tests
             ((CanNetwork.NetworkProperties)network.Properties).BaudRate = baudRate;
             network.Connect(false, delegate (string failure) { Assert.True(false, failure); });
             ICanChannel channel = _factory.NextChannel();
-            _host.Drain();
+            Drain();
             return channel;
+        }
+
+        // waits until what was handed to the synchronizing thread before has run
+        internal void Drain()
+        {
+            _host.Invoke(new Action(delegate () { }), null);
         }
 
         public virtual void Dispose()
         {
             _created.SelectMany(delegate (INetwork[] n) { return n; }).ToList().ForEach(delegate (INetwork n) { n.Dispose(); });
-            _host.Dispose();
         }
     }
 

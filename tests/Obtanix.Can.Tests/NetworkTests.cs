@@ -19,7 +19,7 @@ namespace Obtanix.Can.Tests
         public void DiscoveryOffersEachChannelWithDefaultOrStoredProperties()
         {
             CanNetwork.NetworkProperties stored = new CanNetwork.NetworkProperties(BaudRateMode.Baud_125KBit, new IProtocolProperties[] { new XcpProtocolProperties() });
-            _store.Saved[IxxatB] = stored;
+            _store.SaveNetworkProperties(IxxatB, stored);
             INetwork[] networks = Create();
 
             Assert.Equal(new[] { "Kvaser Virtual CAN channel 0", "Kvaser Virtual CAN channel 1", IxxatA, IxxatB },
@@ -86,7 +86,7 @@ namespace Obtanix.Can.Tests
             _factory.FailBuild = true;
             network.Connect(false, failures.Add);
             Assert.True(disconnected.WaitOne(3000));
-            _host.Drain();
+            Drain();
             Assert.Equal(new[] { "CAN device", "CAN device" }, failures);
             Assert.Equal(2, statusChanges);
             Assert.True(Networks.IsDisposed(_factory.NextChannel()));
@@ -142,7 +142,7 @@ namespace Obtanix.Can.Tests
             INetwork network = Networks.Named(Create(), IxxatB);
             CanNetwork.NetworkProperties properties = (CanNetwork.NetworkProperties)network.Properties;
             ((CanOpenProtocolProperties)properties.CurrentProtocol).Timeout = TimeSpan.FromSeconds(2);
-            Assert.Same(properties, _store.Saved[IxxatB]);
+            Assert.Same(properties, _store.GetNetworkProperties(IxxatB, null));
         }
 
         [Fact]
