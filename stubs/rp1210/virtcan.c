@@ -116,15 +116,13 @@ short RP1210_SendMessage(short clientID, const unsigned char *clientMessage, sho
   struct timeval now;
   message m;
   client *sender;
-  int idSize, dataSize, i;
-  if (messageSize < 1)
-    return ERR_MESSAGE_TOO_LONG;
-  idSize = clientMessage[0] ? 4 : 2;
-  dataSize = messageSize - 1 - idSize;
+  unsigned int stamp;
+  int idSize = (messageSize > 0 && clientMessage[0]) ? 4 : 2;
+  int dataSize = messageSize - 1 - idSize, i;
   if (dataSize < 0 || dataSize > MAX_DATA)
     return ERR_MESSAGE_TOO_LONG;
   gettimeofday(&now, NULL);
-  unsigned int stamp = (unsigned int)(now.tv_sec * 1000 + now.tv_usec / 1000);
+  stamp = (unsigned int)(now.tv_sec * 1000 + now.tv_usec / 1000);
   for (i = 0; i < 4; i++)
     m.bytes[i] = (unsigned char)(stamp >> (8 * (3 - i)));
   memcpy(m.bytes + 4, clientMessage, messageSize);

@@ -125,7 +125,7 @@ namespace Obtanix.Can.Tests
         internal ICanChannel Connect(INetwork network, BaudRateMode baudRate)
         {
             ((CanNetwork.NetworkProperties)network.Properties).BaudRate = baudRate;
-            network.Connect(false, delegate (string failure) { Assert.True(false, failure); });
+            network.Connect(false, delegate (string failure) { Assert.Fail(failure); });
             ICanChannel channel = _factory.NextChannel();
             Drain();
             return channel;

@@ -41,7 +41,7 @@ namespace Obtanix.Can.Tests
             INetwork[] networks = Create(xcpOnly, _factory);
             ICanChannel a = Connect(Networks.Named(networks, IxxatA), BaudRateMode.Baud_500KBit);
             ICanChannel b = Connect(Networks.Named(networks, IxxatB), BaudRateMode.Baud_500KBit);
-            Assert.Equal(0, xcpOnly.Configured.Count);
+            Assert.Empty(xcpOnly.Configured);
             Assert.Equal(new[] { a, b }, _factory.Built);
             Assert.Same(_factory, Networks.Named(networks, IxxatA).ApplicationProtocolFactory);
             FrameCatcher received = new FrameCatcher(b);
