@@ -22,8 +22,8 @@ namespace Obtanix.DataAccess
             _parameterDocumentCache = new ParameterDocumentCache(parameterDocumentBuilder);
         }
 
-        public ISynchronizeInvoke SynchronizingObject { get { return _synchronizingObject; } }
-        public INetworkPropertiesStore PropertiesStore { get { return _propertiesStore; } }
+        protected ISynchronizeInvoke SynchronizingObject { get { return _synchronizingObject; } }
+        protected INetworkPropertiesStore PropertiesStore { get { return _propertiesStore; } }
         public ParameterDocumentCache ParameterDocumentCache { get { return _parameterDocumentCache; } }
         public bool IsDisposed { get; private set; }
 

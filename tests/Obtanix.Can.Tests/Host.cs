@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Obtanix.Can.Tests
 {
+    // A session as the caller's protocol factory makes one, with its own SID document.
     internal class Session : ISession, ISidDocument
     {
         public NonVolatileProtocolType NonVolatileProtocol { get; set; }
