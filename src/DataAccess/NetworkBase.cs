@@ -71,11 +71,7 @@ namespace Obtanix.DataAccess
         {
             foreach (ISession session in sessions)
             {
-                session.Disposed -= Session_Disposed;
-                lock (_sessions)
-                {
-                    _sessions.Remove(session);
-                }
+                ReleaseSession(session);
                 session.Dispose();
             }
             SignalStatusChanged();
@@ -84,12 +80,17 @@ namespace Obtanix.DataAccess
 
         private void Session_Disposed(ISession session)
         {
+            ReleaseSession(session);
+            SessionDisposed(session);
+        }
+
+        private void ReleaseSession(ISession session)
+        {
             session.Disposed -= Session_Disposed;
             lock (_sessions)
             {
                 _sessions.Remove(session);
             }
-            SessionDisposed(session);
         }
 
         protected void SignalStatusChanged()

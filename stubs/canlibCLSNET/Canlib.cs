@@ -123,36 +123,22 @@ namespace canlibCLSNET
 
         public static canStatus canClose(int handle)
         {
-            lock (_bus)
-            {
-                Handle h;
-                if (!_handles.TryGetValue(handle, out h))
-                {
-                    return canStatus.canERR_INVHANDLE;
-                }
-                _handles.Remove(handle);
-                h.FrameArrived.Close();
-                return canStatus.canOK;
-            }
+            return WithHandle(handle, delegate (Handle h) { _handles.Remove(handle); h.FrameArrived.Close(); });
         }
 
         // canIOCTL_GET_EVENTHANDLE gives the Win32 handle of an event set when a frame arrives; other codes are taken as they come.
         public static canStatus canIoCtl(int handle, int function, out int value)
         {
-            value = 0;
-            lock (_bus)
+            int result = 0;
+            canStatus status = WithHandle(handle, delegate (Handle h)
             {
-                Handle h;
-                if (!_handles.TryGetValue(handle, out h))
-                {
-                    return canStatus.canERR_INVHANDLE;
-                }
                 if (function == canIOCTL_GET_EVENTHANDLE)
                 {
-                    value = (int)h.FrameArrived.SafeWaitHandle.DangerousGetHandle().ToInt64();
+                    result = (int)h.FrameArrived.SafeWaitHandle.DangerousGetHandle().ToInt64();
                 }
-                return canStatus.canOK;
-            }
+            });
+            value = result;
+            return status;
         }
 
         public static canStatus canIoCtl(int handle, int function, int value)
@@ -189,10 +175,9 @@ namespace canlibCLSNET
 
         public static canStatus canGetBusParams(int handle, out long bitrate, out int timing1, out int timing2, out int timing3, out int timing4, out int timing5)
         {
-            int[] timing = null;
+            int[] timing = new int[5];
             int rate = 0;
-            canStatus status = WithHandle(handle, delegate (Handle h) { rate = h.Bitrate; timing = (int[])h.Timing.Clone(); });
-            timing = timing ?? new int[5];
+            canStatus status = WithHandle(handle, delegate (Handle h) { rate = h.Bitrate; timing = h.Timing; });
             bitrate = rate;
             timing1 = timing[0];
             timing2 = timing[1];
