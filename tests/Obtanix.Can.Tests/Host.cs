@@ -36,6 +36,7 @@ namespace Obtanix.Can.Tests
         public readonly BlockingCollection<ICanChannel> Configured = new BlockingCollection<ICanChannel>();
         public readonly List<ICanChannel> Built = new List<ICanChannel>();
         public Session SessionToAdd;
+        public Action<ISession> AddSession;
         public bool FailBuild;
         public int Aborts;
         public ICollection SavedValues;
@@ -53,6 +54,7 @@ namespace Obtanix.Can.Tests
         {
             if (FailBuild) { throw new InvalidOperationException("no device answers"); }
             Built.Add(channel);
+            AddSession = addSession;
             if (SessionToAdd != null) { addSession(SessionToAdd); }
         }
 

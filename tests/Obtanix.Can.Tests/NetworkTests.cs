@@ -66,6 +66,17 @@ namespace Obtanix.Can.Tests
             FrameCatcher received = new FrameCatcher(a);
             b.Send(new CanIdentifier(false, 0x7E8), new byte[] { 8, 9 });
             received.Expect(new CanIdentifier(false, 0x7E8), new byte[] { 8, 9 });
+
+            // alone on the bus, detection times out and the network lets go of the channel
+            INetwork alone = Networks.Named(networks, IxxatA);
+            alone.Disconnect();
+            Networks.Named(networks, IxxatB).Disconnect();
+            AutoResetEvent disconnected = new AutoResetEvent(false);
+            alone.Disconnected += delegate (object sender, EventArgs e) { disconnected.Set(); };
+            ((CanNetwork.NetworkProperties)alone.Properties).BaudRate = BaudRateMode.AutoDetection;
+            alone.Connect(false, delegate (string failure) { Assert.Fail(failure); });
+            Assert.True(disconnected.WaitOne(15000));
+            Assert.True(Networks.IsDisposed(_factory.Built.Last()));
         }
 
         [Fact]
@@ -134,15 +145,29 @@ namespace Obtanix.Can.Tests
             Assert.True(Networks.IsDisposed(channel));
             Assert.Equal(2, _factory.Aborts);
             Assert.Equal(3, disconnects);
+
+            Session kept = new Session();
+            _factory.SessionToAdd = session = new Session();
+            channel = Connect(network, BaudRateMode.Baud_500KBit);
+            _factory.AddSession(kept);
+            network.Disconnect(new ISession[] { session });
+            Assert.Equal(new ISession[] { kept }, network.Sessions);
+            Assert.Equal(new[] { 1, 0 }, new[] { session.DisposeCount, kept.DisposeCount });
+            Assert.False(Networks.IsDisposed(channel));
+            network.Disconnect(new ISession[] { kept });
+            Assert.True(Networks.IsDisposed(channel));
         }
 
         [Fact]
         public void ChangedSettingsAreSavedUnderTheNetworkName()
         {
-            INetwork network = Networks.Named(Create(), IxxatB);
-            CanNetwork.NetworkProperties properties = (CanNetwork.NetworkProperties)network.Properties;
+            INetwork[] networks = Create();
+            CanNetwork.NetworkProperties properties = (CanNetwork.NetworkProperties)Networks.Named(networks, IxxatB).Properties;
             ((CanOpenProtocolProperties)properties.CurrentProtocol).Timeout = TimeSpan.FromSeconds(2);
             Assert.Same(properties, _store.GetNetworkProperties(IxxatB, null));
+            properties = (CanNetwork.NetworkProperties)Networks.Named(networks, IxxatA).Properties;
+            properties.BaudRate = BaudRateMode.Baud_500KBit;
+            Assert.Same(properties, _store.GetNetworkProperties(IxxatA, null));
         }
 
         [Fact]

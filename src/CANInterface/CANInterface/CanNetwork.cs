@@ -170,12 +170,15 @@ namespace Obtanix.Can
 
         public override void Disconnect(ISession[] sessions)
         {
-            CleanUp();
+            if (!Sessions.Except(sessions).Any())
+            {
+                CleanUp();
+            }
             if ((_applicationProtocolFactory != null) && (Sessions.Length == 0))
             {
                 _applicationProtocolFactory.AbortBuildingSessions();
             }
-            base.Disconnect(Sessions);
+            base.Disconnect(sessions);
         }
 
         public override bool SupportsApplicationLoading
@@ -219,6 +222,7 @@ namespace Obtanix.Can
 
             private IProtocolProperties[] _protocols;
             private IProtocolProperties _currentProtocol;
+            private BaudRateMode _baudRate;
 
             public event Action PropertyChanged
             {
@@ -290,7 +294,15 @@ namespace Obtanix.Can
                 info.AddValue("_protocols", _protocols);
             }
 
-            public BaudRateMode BaudRate { get; set; }
+            public BaudRateMode BaudRate
+            {
+                get { return _baudRate; }
+                set
+                {
+                    _baudRate = value;
+                    SignalPropertyChanged();
+                }
+            }
 
             public bool AreValid
             {

@@ -87,6 +87,7 @@ namespace Obtanix.Can.Ixxat
                 {
                     if (numberOfTimeouts > 5)
                     {
+                        SynchronizingObject.BeginInvoke((Action<string>)SignalUnrecoverableError, new object[] { "Baud Rate detection timed out" });
                         System.Windows.Forms.MessageBox.Show("Baud Rate detection failed:  The network is running with an unsupported baud rate or there is only one device in the network.");
                         break;
                     }
@@ -101,6 +102,7 @@ namespace Obtanix.Can.Ixxat
                         break;
                     }
 
+                    SynchronizingObject.BeginInvoke((Action<string>)SignalUnrecoverableError, new object[] { e.Message });
                     System.Windows.Forms.MessageBox.Show(e.Message);
                 }
             
