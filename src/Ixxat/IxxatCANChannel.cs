@@ -6,7 +6,6 @@ using Ixxat.Vci3.Bal;
 using Ixxat.Vci3.Bal.Can;
 using Action = System.Action;
 using ThreadPriority = System.Threading.ThreadPriority;
-using TraceIxxat = Obtanix.Can.Trace;
 
 namespace Obtanix.Can.Ixxat
 {
@@ -249,7 +248,7 @@ namespace Obtanix.Can.Ixxat
             }
             if (_busAccessLayer == null)
             {
-                TraceIxxat.WriteLine("Failed to open bus access layer on adapter " + _adapterId);
+                Trace.WriteLine("Failed to open bus access layer on adapter " + _adapterId);
                 throw new ArgumentException("Failed to open bus access layer on CAN adapter " + _adapterId);
             }
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Ixxat.Vci3;
 using Ixxat.Vci3.Bal;
-using TraceIxxat = Obtanix.Can.Trace;
 
 namespace Obtanix.Can.Ixxat
 {
@@ -41,7 +40,7 @@ namespace Obtanix.Can.Ixxat
                             }
                             catch (Exception e)
                             {
-                                TraceIxxat.WriteLine(e);
+                                Trace.WriteLine(e);
                             }
                         }
                     }
@@ -49,7 +48,7 @@ namespace Obtanix.Can.Ixxat
             }
             catch (Exception e)
             {
-                TraceIxxat.WriteLine(e);
+                Trace.WriteLine(e);
             }
             return output.ToArray();
         }

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Obtanix.Can.Ixxat;
 using Ixxat.Vci3.Bal.Can;
-using TraceIxxat = Obtanix.Can.Trace;
 
 namespace Obtanix.Can.Ixxat
 {
@@ -51,10 +50,10 @@ namespace Obtanix.Can.Ixxat
                     }
                     catch (Exception exc)
                     {
-                        TraceIxxat.WriteLine(exc);
+                        Trace.WriteLine(exc);
                         if (exc.InnerException != null)
                         {
-                            TraceIxxat.WriteLine(exc.InnerException);
+                            Trace.WriteLine(exc.InnerException);
                         }
                     }
                 }
@@ -91,14 +90,14 @@ namespace Obtanix.Can.Ixxat
                         _readerThread.Priority = DiminishedPriority;
                         break;
                     case CanMsgFrameType.Status:
-                        TraceIxxat.WriteLine("Status message received");
+                        Trace.WriteLine("Status message received");
                         _readerThread.Priority = DiminishedPriority;
                         break;
                     case CanMsgFrameType.TimeOverrun:
                         _readerThread.Priority = DiminishedPriority;
                         break;
                     default:
-                        TraceIxxat.WriteLine("Received unknown message type: " + canMessages[i].FrameType);
+                        Trace.WriteLine("Received unknown message type: " + canMessages[i].FrameType);
                         _readerThread.Priority = DiminishedPriority;
                         break;
                 }
@@ -123,7 +122,7 @@ namespace Obtanix.Can.Ixxat
         [System.Diagnostics.Conditional("CAN_TRACE_ENABLED")]
         static void TraceCanMessage(CanMessage canMsg)
         {
-            TraceIxxat.Write(String.Format("{0} ID: {1:X}h Data:", DateTime.Now.TimeOfDay, canMsg.Identifier));
+            Trace.Write(String.Format("{0} ID: {1:X}h Data:", DateTime.Now.TimeOfDay, canMsg.Identifier));
             TraceCanMessageData(canMsg);
         }
 
@@ -131,9 +130,9 @@ namespace Obtanix.Can.Ixxat
         {
             for (int i = 0; i < canMsg.DataLength; i++)
             {
-                TraceIxxat.Write(String.Format(" {0:X2}", (byte)canMsg[i]));
+                Trace.Write(String.Format(" {0:X2}", (byte)canMsg[i]));
             }
-            TraceIxxat.Write(Environment.NewLine);
+            Trace.Write(Environment.NewLine);
         }
 
         static void TraceInfo(CanMessage canMsg)
@@ -142,15 +141,15 @@ namespace Obtanix.Can.Ixxat
             {
                 //Evaluate the information message
                 case CanMsgInfoValue.Start:
-                    TraceIxxat.WriteLine("CAN started...");
+                    Trace.WriteLine("CAN started...");
                     break;
 
                 case CanMsgInfoValue.Stop:
-                    TraceIxxat.WriteLine("CAN stopped...");
+                    Trace.WriteLine("CAN stopped...");
                     break;
 
                 case CanMsgInfoValue.Reset:
-                    TraceIxxat.WriteLine("CAN reset...");
+                    Trace.WriteLine("CAN reset...");
                     break;
             }
         }
@@ -158,7 +157,7 @@ namespace Obtanix.Can.Ixxat
         static void TraceError(CanMessage canMsg)
         {
             var errorCode = (CanMsgError)canMsg[0];
-            TraceIxxat.WriteLine(string.Format("CAN controller error: {0}; Error Code = {1:X2}", errorCode.ToString(), canMsg[0]));
+            Trace.WriteLine(string.Format("CAN controller error: {0}; Error Code = {1:X2}", errorCode.ToString(), canMsg[0]));
         }
     }
 }

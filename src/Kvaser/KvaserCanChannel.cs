@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using canlibCLSNET;
-using TraceKvaser = Obtanix.Can.Trace;
 
 namespace Obtanix.Can.Kvaser
 {
@@ -120,7 +119,7 @@ namespace Obtanix.Can.Kvaser
                                };
             if(Canlib.canSetBusOutputControl(_handle, Canlib.canDRIVER_SILENT) != Canlib.canStatus.canOK)
             {
-                TraceKvaser.WriteLine("Kvaser Canlib.canSetBusOutputControl failed; unable to establish Silent mode.");
+                Trace.WriteLine("Kvaser Canlib.canSetBusOutputControl failed; unable to establish Silent mode.");
             }
 
             foreach(int speed in speeds)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using canlibCLSNET;
-using TraceKvaser = Obtanix.Can.Trace;
 
 namespace Obtanix.Can.Kvaser
 {
@@ -46,7 +45,7 @@ namespace Obtanix.Can.Kvaser
             }
             catch (Exception exc)
             {
-                TraceKvaser.WriteLine(exc);
+                Trace.WriteLine(exc);
             }
             return channelBuilders.ToArray();
         }
