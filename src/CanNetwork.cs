@@ -217,38 +217,12 @@ namespace Obtanix.Can
         [Serializable]
         public class NetworkProperties : ISerializable, INetworkProperties
         {
-            [NonSerialized]
-            private Action _propertyChanged;
-
             private IProtocolProperties[] _protocols;
             private IProtocolProperties _currentProtocol;
             private BaudRateMode _baudRate;
 
-            public event Action PropertyChanged
-            {
-                add
-                {
-                    var initialValue = _propertyChanged;
-                    var expectedStateOfPropertyChanged = initialValue;
-                    do
-                    {
-                        expectedStateOfPropertyChanged = initialValue;
-                        var desiredStateOfPropertyChanged = expectedStateOfPropertyChanged + value;
-                        initialValue = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, desiredStateOfPropertyChanged, expectedStateOfPropertyChanged);
-                    } while (initialValue != expectedStateOfPropertyChanged);
-                }
-                remove
-                {
-                    var initialValue = _propertyChanged;
-                    var expectedStateOfPropertyChanged = initialValue;
-                    do
-                    {
-                        expectedStateOfPropertyChanged = initialValue;
-                        var desiredStateOfPropertyChanged = expectedStateOfPropertyChanged - value;
-                        initialValue = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, desiredStateOfPropertyChanged, expectedStateOfPropertyChanged);
-                    } while (initialValue != expectedStateOfPropertyChanged);
-                }
-            }
+            [field: NonSerialized]
+            public event Action PropertyChanged;
 
             public NetworkProperties(BaudRateMode baudRateMode, IProtocolProperties[] protocols, IProtocolProperties currentProtocol)
             {
@@ -328,9 +302,9 @@ namespace Obtanix.Can
 
             private void SignalPropertyChanged()
             {
-                if (_propertyChanged != null)
+                if (PropertyChanged != null)
                 {
-                    _propertyChanged();
+                    PropertyChanged();
                 }
             }
         }

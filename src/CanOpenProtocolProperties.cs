@@ -8,36 +8,10 @@ namespace Obtanix.Can
     {
         internal const string Name = "CANopen";
 
-        [NonSerialized]
-        private Action _propertyChanged;
-
         private TimeSpan _timeout;
 
-        public event Action PropertyChanged
-        {
-            add
-            {
-                var initialValue = _propertyChanged;
-                var expectedStateOfPropertyChanged = initialValue;
-                do
-                {
-                    expectedStateOfPropertyChanged = initialValue;
-                    var desiredStateOfPropertyChanged = expectedStateOfPropertyChanged + value;
-                    initialValue = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, desiredStateOfPropertyChanged, expectedStateOfPropertyChanged);
-                } while (initialValue != expectedStateOfPropertyChanged);
-            }
-            remove
-            {
-                var initialValue = _propertyChanged;
-                var expectedStateOfPropertyChanged = initialValue;
-                do
-                {
-                    expectedStateOfPropertyChanged = initialValue;
-                    var desiredStateOfPropertyChanged = expectedStateOfPropertyChanged - value;
-                    initialValue = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, desiredStateOfPropertyChanged, expectedStateOfPropertyChanged);
-                } while (initialValue != expectedStateOfPropertyChanged);
-            }
-        }
+        [field: NonSerialized]
+        public event Action PropertyChanged;
 
         internal static TimeSpan DefaultTimeOutTime = new TimeSpan(0, 0, 0, 1, 500);//1.5 seconds
 
@@ -76,9 +50,9 @@ namespace Obtanix.Can
 
         private void SignalPropertyChanged()
         {
-            if (_propertyChanged != null)
+            if (PropertyChanged != null)
             {
-                _propertyChanged();
+                PropertyChanged();
             }
         }
     }
