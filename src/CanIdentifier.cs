@@ -29,7 +29,7 @@ namespace Obtanix.Can
         /// <param name="value">The identifier value.</param>
         public CanIdentifier(SizeEnum size, uint value)
         {
-            var maxValue = (uint)(size == SizeEnum.Extended ? ExtendedMaxValue : StandardMaxValue);
+            var maxValue = (size == SizeEnum.Extended ? ExtendedMaxValue : StandardMaxValue);
             if (value > maxValue)
             {
                 throw new ArgumentOutOfRangeException("value", String.Format("Invalid {0} CAN id value (0x{1:X}).", size, value));

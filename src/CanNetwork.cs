@@ -201,7 +201,7 @@ namespace Obtanix.Can
             get { return _applicationProtocolFactory; }
         }
 
-        protected override Obtanix.DataAccess.Security.ISecurity CreateSecurity(ISession session) { return _applicationProtocolFactory.CreateSecurity(session); }
+        protected override ISecurity CreateSecurity(ISession session) { return _applicationProtocolFactory.CreateSecurity(session); }
 
         protected override void SessionDisposed(ISession session)
         {

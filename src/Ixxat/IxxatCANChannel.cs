@@ -74,7 +74,7 @@ namespace Obtanix.Can.Ixxat
             {
                 try
                 {
-                    var bitRatesIndex = _controlChannel.DetectBaud((ushort)1000, bitRates);
+                    var bitRatesIndex = _controlChannel.DetectBaud(1000, bitRates);
                     if (bitRatesIndex < 0)
                     {
                         throw new Exception("Baud Rate detection failed:  The network is running with an unsupported baud rate or there is only one device in the network.");

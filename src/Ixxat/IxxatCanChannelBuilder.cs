@@ -61,10 +61,9 @@ namespace Obtanix.Can.Ixxat
         {
             _adapterid = adapter.UniqueHardwareId;
             
-            string temp = adapter.UniqueHardwareId.ToString();
-            string castedAdapterId =  temp.Trim(new[] {'\0'});
+            string adapterId = adapter.UniqueHardwareId.ToString().Trim(new[] {'\0'});
             
-            _canChannelIdentifier = adapter.Description +  " " + castedAdapterId + " " + bus.BusName;
+            _canChannelIdentifier = adapter.Description +  " " + adapterId + " " + bus.BusName;
 
             _synchronizingObject = synchronizingObject;
         }

@@ -130,7 +130,7 @@ namespace Obtanix.Can.Ixxat
         {
             for (int i = 0; i < canMsg.DataLength; i++)
             {
-                Trace.Write(String.Format(" {0:X2}", (byte)canMsg[i]));
+                Trace.Write(String.Format(" {0:X2}", canMsg[i]));
             }
             Trace.Write(Environment.NewLine);
         }

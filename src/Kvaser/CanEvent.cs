@@ -15,7 +15,7 @@ namespace Obtanix.Can.Kvaser
         {
             int eventHandle;
             Canlib.canIoCtl(channelHandle, Canlib.canIOCTL_GET_EVENTHANDLE, out eventHandle);
-            SafeWaitHandle = new SafeWaitHandle(new System.IntPtr(eventHandle), false);
+            SafeWaitHandle = new SafeWaitHandle(new IntPtr(eventHandle), false);
         }
 
         protected override void Dispose(bool explicitDisposing)

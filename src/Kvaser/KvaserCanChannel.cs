@@ -31,7 +31,7 @@ namespace Obtanix.Can.Kvaser
 
         private static int ChannelHandle(int channelNumber)
         {
-            int chHandle = Canlib.canOpenChannel(channelNumber, 112);
+            int chHandle = Canlib.canOpenChannel(channelNumber, Canlib.canOPEN_ACCEPT_VIRTUAL | Canlib.canOPEN_REQUIRE_EXTENDED | Canlib.canOPEN_OVERRIDE_EXCLUSIVE);
             if (chHandle < 0)
             {
                 throw new Exception("Kvaser Canlib.canOpenChannel failed.");
@@ -126,7 +126,7 @@ namespace Obtanix.Can.Kvaser
             {
                 if(SetBusSpeed(speed))
                 {
-                    canlibCLSNET.Canlib.canBusStatistics stats;
+                    Canlib.canBusStatistics stats;
                     GetBusStats(out stats);
                     if(stats.errFrame < 5)
                     {
@@ -155,11 +155,11 @@ namespace Obtanix.Can.Kvaser
             return status == Canlib.canStatus.canOK;
         }
 
-        private void GetBusStats(out canlibCLSNET.Canlib.canBusStatistics stats)
+        private void GetBusStats(out Canlib.canBusStatistics stats)
         {
-            stats = new canlibCLSNET.Canlib.canBusStatistics();
-            canlibCLSNET.Canlib.canRequestBusStatistics(_handle);
-            canlibCLSNET.Canlib.canGetBusStatistics(_handle, out stats);
+            stats = new Canlib.canBusStatistics();
+            Canlib.canRequestBusStatistics(_handle);
+            Canlib.canGetBusStatistics(_handle, out stats);
         }
 
         static int KvaserBaudRateFrom(BaudRateMode baudRateMode)

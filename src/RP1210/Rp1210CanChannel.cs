@@ -240,9 +240,9 @@ namespace Obtanix.Can.RP1210
           Trace.WriteLine(string.Format("Get Hardware Status status: {0} {1}", ((RP1210Error)status), GetErrorMessage(status)));
         else
         {
-          Trace.WriteLine(((RP1210HardwareStatus)((byte)(ClientInfo[HARDWARESTATUS_HARDWARESTATUSINDEX] & RP1210HardwareStatusMask))).ToString());
+          Trace.WriteLine(((RP1210HardwareStatus)(ClientInfo[HARDWARESTATUS_HARDWARESTATUSINDEX] & RP1210HardwareStatusMask)).ToString());
           Trace.WriteLine(string.Format("Total clients connected to hardware: {0}", ClientInfo[HARDWARESTATUS_CONNECTEDCLIENTSINDEX]));
-          Trace.WriteLine(((Rp1210CanStatus)((byte)(ClientInfo[HARDWARESTATUS_CANSTATUSINDEX] & Rp1210CanStatusMask))).ToString());
+          Trace.WriteLine(((Rp1210CanStatus)(ClientInfo[HARDWARESTATUS_CANSTATUSINDEX] & Rp1210CanStatusMask)).ToString());
           Trace.WriteLine(string.Format("CAN clients connected to hardware: {0}", ClientInfo[HARDWARESTATUS_CANCLIENTSINDEX]));
         }
       }
@@ -305,7 +305,7 @@ namespace Obtanix.Can.RP1210
       RP1210Data[0] = (byte)(isNormalSize ? 0 : 1);
       for (int ix = 0; ix < numberIDBytes; ++ix)
       {
-        RP1210Data[1 + ix] = (byte)(((UInt32)identifier.Value >> ((numberIDBytes - 1 - ix) * 8)) & 0xff);
+        RP1210Data[1 + ix] = (byte)((identifier.Value >> ((numberIDBytes - 1 - ix) * 8)) & 0xff);
       }
 
       for (int ix = 0; ix < data.Length; ++ix)
@@ -315,7 +315,7 @@ namespace Obtanix.Can.RP1210
 
       Int16 status = Rp1210SendMessage(_clientID, RP1210Data, (Int16)RP1210Data.Length, 0, 0);
       if (status == (Int16)RP1210Error.ERR_TX_BUFFER_OVERFLOW)
-        throw new System.IO.IOException("RP1210 SendMessage transmission buffer overflow");
+        throw new IOException("RP1210 SendMessage transmission buffer overflow");
       else if (status != (Int16)RP1210Error.ERR_NOERROR)
       {
         Trace.WriteLine(string.Format("Send Message status: {0}", ((RP1210Error)status)));
@@ -331,7 +331,7 @@ namespace Obtanix.Can.RP1210
       {
         string sMessage = string.Format("Flush Tx Rx Buffers Command status: {0} {1}", ((RP1210Error)status), GetErrorMessage(status));
         Trace.WriteLine(sMessage);
-        throw new System.IO.IOException(sMessage);
+        throw new IOException(sMessage);
       }
 
       status = Rp1210SendCommand((Int16)Rp1210Command.RP1210_Set_All_Filters_States_to_Pass, _clientID, null, 0);
