@@ -11,7 +11,7 @@ namespace Obtanix.Can
     {
         private const uint ExtendedMaxValue = 0x1FFFFFFF;
         private const uint StandardMaxValue = 0x7FF;
-        private const uint MostSignficantBitMask = 0x80000000;
+        private const uint MostSignificantBitMask = 0x80000000;
 
         public enum SizeEnum
         {
@@ -80,8 +80,8 @@ namespace Obtanix.Can
         /// </summary>
         public static CanIdentifier FromUInt(uint idAsUInt)
         {
-            bool isExtended = ((idAsUInt & MostSignficantBitMask) != 0);
-            uint id = (idAsUInt & ~MostSignficantBitMask);
+            bool isExtended = ((idAsUInt & MostSignificantBitMask) != 0);
+            uint id = (idAsUInt & ~MostSignificantBitMask);
             return new CanIdentifier(isExtended, id);
         }
 
@@ -96,7 +96,7 @@ namespace Obtanix.Can
                 uint idAsUint = Value;
                 if (IsExtended)
                 {
-                    idAsUint |= MostSignficantBitMask;
+                    idAsUint |= MostSignificantBitMask;
                 }
                 return idAsUint;
             }

@@ -91,7 +91,7 @@ namespace Obtanix.Can
             }
         }
 
-        public override void Connect(bool interfaceDescriptoinRequired, Action<string> connectFailed)
+        public override void Connect(bool interfaceDescriptionRequired, Action<string> connectFailed)
         {
             _connectFailed = connectFailed;
 
@@ -102,7 +102,7 @@ namespace Obtanix.Can
                 _channel = _channelBuilder.CreateChannel(_applicationProtocolFactory, _properties.BaudRate);
                 _channel.UnrecoverableError += CanChannelUnrecoverableError;
 
-                _applicationProtocolFactory.BuildSessions(_channel, _properties.CurrentProtocol, interfaceDescriptoinRequired, ConnectRequestFailed, AddSession, ContainsSession);
+                _applicationProtocolFactory.BuildSessions(_channel, _properties.CurrentProtocol, interfaceDescriptionRequired, ConnectRequestFailed, AddSession, ContainsSession);
 
                 SignalStatusChanged();
             }

@@ -25,10 +25,10 @@ namespace Obtanix.Can.Ixxat
         private string _adapterDescription;
         private string _busName;
 
-        public IxxatCANChannel(ICanApplicationProtocolFactory applicationProtocolFactory, object adapterid, BaudRateMode baudRate, ISynchronizeInvoke synchronizingObject)
+        public IxxatCANChannel(ICanApplicationProtocolFactory applicationProtocolFactory, object adapterId, BaudRateMode baudRate, ISynchronizeInvoke synchronizingObject)
             :base(synchronizingObject, applicationProtocolFactory)
         {
-            _adapterId = adapterid;
+            _adapterId = adapterId;
             CreateBusAccessLayer();
             _controlChannel = (ICanControl)_busAccessLayer.OpenSocket(_portNumber, typeof(ICanControl));
             _messageChannel = (ICanChannel)_busAccessLayer.OpenSocket(_portNumber, typeof(ICanChannel));

@@ -53,13 +53,13 @@ namespace Obtanix.Can.Ixxat
             return output.ToArray();
         }
 
-        private readonly object _adapterid;
+        private readonly object _adapterId;
         private readonly string _canChannelIdentifier;
         private readonly ISynchronizeInvoke _synchronizingObject;
 
         private IxxatCanChannelBuilder(IVciDevice adapter, IBalResource bus, ISynchronizeInvoke synchronizingObject)
         {
-            _adapterid = adapter.UniqueHardwareId;
+            _adapterId = adapter.UniqueHardwareId;
             
             string adapterId = adapter.UniqueHardwareId.ToString().Trim(new[] {'\0'});
             
@@ -70,7 +70,7 @@ namespace Obtanix.Can.Ixxat
 
         public ICanChannel CreateChannel(ICanApplicationProtocolFactory applicationProtocolFactory, BaudRateMode baudRate)
         {
-            return new IxxatCANChannel(applicationProtocolFactory, _adapterid, baudRate, _synchronizingObject);
+            return new IxxatCANChannel(applicationProtocolFactory, _adapterId, baudRate, _synchronizingObject);
         }
 
         public string CanChannelIdentifier

@@ -87,12 +87,12 @@ namespace Obtanix.Can.Kvaser
         int SetBaudRate(BaudRateMode baudRate)
         {
             int bitRatePreScaler;
-            int syncPropegationSegLen;
+            int syncPropagationSegLen;
             int phaseSeg1Len;
             int phaseSeg2Len;
             int sJW = 0;
             long bitRate;
-            Canlib.canStatus getBusStatus = Canlib.canGetBusParams(_handle, out bitRate, out syncPropegationSegLen,
+            Canlib.canStatus getBusStatus = Canlib.canGetBusParams(_handle, out bitRate, out syncPropagationSegLen,
                        out phaseSeg1Len, out phaseSeg2Len, out bitRatePreScaler, out sJW);
             if (getBusStatus != Canlib.canStatus.canOK)
             {
@@ -101,7 +101,7 @@ namespace Obtanix.Can.Kvaser
 
             bitRate = (baudRate == BaudRateMode.AutoDetection) ? DetectedBaudRate() : KvaserBaudRateFrom(baudRate);
 
-            if (Canlib.canSetBusParams(_handle, (int)bitRate, syncPropegationSegLen, phaseSeg1Len, phaseSeg2Len, bitRatePreScaler, 0) != Canlib.canStatus.canOK)
+            if (Canlib.canSetBusParams(_handle, (int)bitRate, syncPropagationSegLen, phaseSeg1Len, phaseSeg2Len, bitRatePreScaler, 0) != Canlib.canStatus.canOK)
             {
                 throw new Exception("Kvaser Canlib.canSetBusParams failed");
             }
